@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace weldavik.webupdate.client
+{
+    /// <summary>
+    /// Shows one balloon in the tray. The click and close handlers end the message loop of the
+    /// current thread, so MessageResult can be read once that loop returns.
+    /// </summary>
+    public class TrayMessage : System.IDisposable
+    {
+        public enum Result
+        {
+            MessageClicked,
+            MessageTimeout,
+            MessageClosed,
+        }
+
+        /// <summary>
+        /// Holds every icon this class has shown, so HideIcons can take them all out of the tray at
+        /// once.
+        /// </summary>
+        public static List<NotifyIcon> Icons = new List<NotifyIcon>();
+
+        public Result MessageResult { get; set; }
+
+        NotifyIcon m_notifyIcon = new NotifyIcon();
+
+        public TrayMessage(string title, string message)
+        {
+            if (title != "" && title != "")
+            {
+                m_notifyIcon.Icon = Properties.Resources.web;
+
+                m_notifyIcon.Visible = true;
+
+                // The handlers are attached before the balloon is shown, so an early click or
+                // close is not missed.
+                m_notifyIcon.BalloonTipClicked += new System.EventHandler(this.MessageClicked);
+                m_notifyIcon.BalloonTipClosed += new System.EventHandler(this.MessageClosed);
+                m_notifyIcon.ShowBalloonTip(int.MaxValue, title, message, ToolTipIcon.None);
+
+                Icons.Add(m_notifyIcon);
+            }
+            else
+            {
+                // With an empty title no balloon is shown, so the message loop is ended at once.
+                Application.ExitThread();
+            }
+        }
+
+        ~TrayMessage()
+        {
+            Dispose(false);
+        }
+
+        public static void HideIcons()
+        {
+            foreach (NotifyIcon icon in Icons)
+            {
+                icon.Visible = false;
+            }
+        }
+
+        private void MessageClicked(object sender, System.EventArgs e)
+        {
+            MessageResult = Result.MessageClicked;
+            // Hiding the icon removes it from the tray right away instead of leaving it there
+            // until the process exits.
+            m_notifyIcon.Visible = false;
+            Application.ExitThread();
+        }
+
+        private void MessageClosed(object sender, System.EventArgs e)
+        {
+            MessageResult = Result.MessageClosed;
+            m_notifyIcon.Visible = false;
+            Application.ExitThread();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Only the NotifyIcon is released. The finalizer passes false and so releases nothing.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (m_notifyIcon != null)
+                {
+                    m_notifyIcon.Dispose();
+                    m_notifyIcon = null;
+                }
+            }
+        }
+
+    }
+}
