@@ -8,7 +8,6 @@ using weldavik.webupdate.client.configuration;
 using weldavik.webupdate.client.interfaces;
 using weldavik.core.log;
 using weldavik.webupdate;
-using weldavik.localization;
 using ClrLib.Interfaces;
 using ClrLib.System_wrappers;
 
@@ -60,10 +59,10 @@ namespace weldavik.webupdate.client
         {
             try
             {
-                String pathToWeldavikVer = iniFilesDirectory + "\\ddsver.ini";
+                String pathToWeldavikVer = iniFilesDirectory + "\\WeldavikVer.ini";
                 using (IniFile weldavikVerIni = new IniFile(new FileSystem(), pathToWeldavikVer))
                 {
-                    // Records Startup=False in the Update section of ddsver.ini in the given
+                    // Records Startup=False in the Update section of WeldavikVer.ini in the given
                     // folder.
                     weldavikVerIni.vAddEntry("Update", "Startup", "False", true);
                 }
@@ -84,7 +83,7 @@ namespace weldavik.webupdate.client
                 WeldavikApp.WeldavikMainLocation = Path.Combine(iniFilesDirectory, "WeldavikMain.ini");
                 // Keeps only the text after the last backslash, e.g. "C:\App\Weldavik.exe" gives
                 // "Weldavik.exe". With no backslash, index is -1 and the whole path is kept.
-                int index = Application.ExecutablePath.LastIndexOf("\\");
+                int index = Application.ExecutablePath.LastIndexOf(Path.DirectorySeparatorChar);
                 WeldavikApp.ExeFileName = Application.ExecutablePath.Substring(index + 1);
 
                 m_logger.Info("---------Checking from startup------------");

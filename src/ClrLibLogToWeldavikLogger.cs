@@ -1,7 +1,6 @@
 using System;
 using ClrLib.Logging.Intf;
 using weldavik.core.log;
-using ClrLib.Application;
 
 namespace weldavik.webupdate.client
 {

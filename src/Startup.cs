@@ -39,7 +39,7 @@ namespace weldavik.webupdate.client
                     break;
             }
 
-            NotificationUI ui = new NotificationUI(updateConfig.ProductName, ballonText);
+            TrayMessage ui = new TrayMessage(updateConfig.ProductName, ballonText);
             if (ui.ShowDialog() == DialogResult.OK)
             {
                 return Result.PerformUpdates;

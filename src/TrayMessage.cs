@@ -49,6 +49,16 @@ namespace weldavik.webupdate.client
             }
         }
 
+        /// <summary>
+        /// Runs the message loop that the click and close handlers end: OK when the balloon was
+        /// clicked.
+        /// </summary>
+        public DialogResult ShowDialog()
+        {
+            Application.Run();
+            return MessageResult == Result.MessageClicked ? DialogResult.OK : DialogResult.Cancel;
+        }
+
         ~TrayMessage()
         {
             Dispose(false);

@@ -87,8 +87,10 @@ namespace weldavik.webupdate.client
                 FixDialogLayout();
                 lbStatus.Text = Config.Localization.Localize("Installing_updates");
                 m_thread = new Thread(InstallUpdates);
-                m_thread.Start();
+                // Shown first, so the thread waits for the message loop, and the caller sets
+                // PatchPath before the thread reads it.
                 Show();
+                m_thread.Start();
                 return;
             }
 
@@ -167,7 +169,7 @@ namespace weldavik.webupdate.client
             try
             {
                 //Check if WebUpdate is running in more than one process, this coulmn occur when testing in Team City. 
-                Process[] processes = Process.GetProcessesByName("ddswebupdate");
+                Process[] processes = Process.GetProcessesByName("WeldavikUpdate");
                 for (int i = 0; i < processes.Length; i++)
                 {
                     // The Process class represents the current processes. If the current process matches the one running,
@@ -416,7 +418,7 @@ namespace weldavik.webupdate.client
         {
             int lastSeperator;
             String exeDir;
-            lastSeperator = Application.ExecutablePath.LastIndexOf("\\");
+            lastSeperator = Application.ExecutablePath.LastIndexOf(Path.DirectorySeparatorChar);
             exeDir = Application.ExecutablePath.Substring(0, lastSeperator);
             try
             {
@@ -689,11 +691,11 @@ namespace weldavik.webupdate.client
                 IniFile iniFile;
                 if (Config.Type == UpdateType.SERVER)
                 {
-                    iniFile = new IniFile(m_fileSys, Config.CurrentDir + "\\ddsver.ini");
+                    iniFile = new IniFile(m_fileSys, Config.CurrentDir + "\\WeldavikVer.ini");
                 }
                 else
                 {
-                    iniFile = new IniFile(m_fileSys, Config.IniDir + "\\ddsver.ini");
+                    iniFile = new IniFile(m_fileSys, Config.IniDir + "\\WeldavikVer.ini");
                 }
                 List<IniFile.Entry> baseEntries = iniFile.GetValues("Base");
                 var customVersion = iniFile.sGetValue("Base", "CustomVersion", "");
@@ -838,7 +840,7 @@ namespace weldavik.webupdate.client
                     if (NumberOfUpdates() > 0 && !WeldavikApp.IsWebupdateRunning())
                     {
                         Startup startup = new Startup();
-                        if (startup.AskUser(Startup.Mode.NewUpdates, Config) == DialogResult.None)
+                        if (startup.AskUser(Startup.Mode.NewUpdates, Config) == Startup.Result.PerformUpdates)
                         {
                             SaveUpdateList();
                             StartWebupdateExe();
@@ -975,12 +977,12 @@ namespace weldavik.webupdate.client
                 try
                 {
                     helper = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "ddswebhelper.exe");
-                    File.Copy(Path.Combine(Config.ExeDir, "ddswebupdatehelper.exe"), helper, true);
+                    File.Copy(Path.Combine(Config.ExeDir, "WeldavikWebUpdateHelper.exe"), helper, true);
                 }
                 catch
                 {
                     helper = Path.Combine(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), Guid.NewGuid().ToString()), "ddswebhelper.exe");
-                    File.Copy(Path.Combine(Config.ExeDir, "ddswebupdatehelper.exe"), helper, true);
+                    File.Copy(Path.Combine(Config.ExeDir, "WeldavikWebUpdateHelper.exe"), helper, true);
                 }
                 var helperProcess = new Process();
                 helperProcess.StartInfo.FileName = helper;
@@ -990,9 +992,9 @@ namespace weldavik.webupdate.client
                     " /exeDir \"" + Config.ExeDir + "\"" +
                     " /exeFilename " + Config.ExeFilename +
                     " /processName " + Path.GetFileNameWithoutExtension(Config.ExeFilename) +
-                    " /iniFileLocation \"" + Config.IniDir + "\\ddsmain.ini\"";
+                    " /iniFileLocation \"" + Config.IniDir + "\\WeldavikMain.ini\"";
                 helperProcess.Start();
-                CurrentMode = Mode.DoNothing; // trick so the other will not have to read from ddsver, because we are still updating
+                CurrentMode = Mode.DoNothing; // trick so the other will not have to read from WeldavikVer, because we are still updating
             }
             catch (Exception e)
             {
@@ -1332,7 +1334,7 @@ namespace weldavik.webupdate.client
                         MessageBox.Show(text + Environment.NewLine + "Your installation is date: " + Config.DateOfLastUpdate.ToShortDateString() + "." + Environment.NewLine + "Supported installation date by patch is " + patchDate.ToShortDateString() + " or newer.", "DDScad Patch");
                         CleanUp();
                         Console.Error.WriteLine(text);
-                        Application.Exit();
+                        ExitApp();
                         return;
                     }
                     var patches = Directory.GetFiles(PatchPath, "*upd");
@@ -1435,8 +1437,8 @@ namespace weldavik.webupdate.client
                     File.WriteAllLines(installedPath, installedFiles.ToArray());
 
                     // copy version entries from the update folder's parent to the ini folder
-                    var iniFile = new IniFile(m_fileSys, Config.IniDir + "\\ddsver.ini");
-                    var updateFile = new IniFile(m_fileSys, Str.sParentPath(Config.UpdateDir) + "\\ddsver.ini");
+                    var iniFile = new IniFile(m_fileSys, Config.IniDir + "\\WeldavikVer.ini");
+                    var updateFile = new IniFile(m_fileSys, Str.sParentPath(Config.UpdateDir) + "\\WeldavikVer.ini");
 
                     foreach (var entry in updateFile.GetValues("Base"))
                     {
@@ -1450,7 +1452,7 @@ namespace weldavik.webupdate.client
                 }
                 else
                 {
-                    var iniFile = new IniFile(m_fileSys, Config.IniDir + "\\ddsver.ini");
+                    var iniFile = new IniFile(m_fileSys, Config.IniDir + "\\WeldavikVer.ini");
 
                     count = m_updatesXml["Updates"].ChildNodes.Count;
                     foreach (XmlNode updateInfo in m_updatesXml["Updates"].ChildNodes)

@@ -93,7 +93,7 @@ namespace weldavik.webupdate.client
         #region public
 
         /// <summary>
-        /// Constructor. Sets all the values from ddsver.ini
+        /// Constructor. Sets all the values from WeldavikVer.ini
         /// </summary>
         public UpdateConfig(IFileSystem fileSys, Mode mode)
         {
@@ -153,7 +153,7 @@ namespace weldavik.webupdate.client
                 ddsver.vWriteEntry("Update", "UpdateType", "Server");
                 ddsver.vWriteEntry("Update", "Path", CurrentDir + "\\Updates");
                 // Stores the folder the file came from, so C:\X\WeldavikVer.ini gives C:\X.
-                ddsver.vWriteEntry("Update", "IniPath", selectedFile.Substring(0, selectedFile.LastIndexOf("\\")));
+                ddsver.vWriteEntry("Update", "IniPath", selectedFile.Substring(0, selectedFile.LastIndexOf(Path.DirectorySeparatorChar)));
                 ddsver.vSave();
                 IniDir = CurrentDir;
                 // Type is read again from the ini further down. The "Server" entry written above
@@ -384,7 +384,7 @@ namespace weldavik.webupdate.client
 
         private void SetIniDirFromWeldavikMainLocation()
         {
-            int iEndIndex = WeldavikApp.WeldavikMainLocation.LastIndexOf("\\");
+            int iEndIndex = WeldavikApp.WeldavikMainLocation.LastIndexOf(Path.DirectorySeparatorChar);
             // Cuts off the file name, so C:\X\WeldavikMain.ini gives C:\X.
             IniDir = RemoveLastSlash(WeldavikApp.WeldavikMainLocation.Substring(0, iEndIndex));
 

@@ -111,7 +111,7 @@ namespace weldavik.webupdate.client
 
         // The updater itself is started from the extraction folder rather than copied. The folder
         // is kept because that process runs from it, and its id is stored in WuOfWuId.
-        if (fileName.ToUpper() == "DDSWEBUPDATE.EXE")
+        if (fileName.ToUpper() == "WELDAVIKUPDATE.EXE")
         {
           Process proc = new Process();
           proc.StartInfo.FileName = oldFQN;
@@ -131,11 +131,11 @@ namespace weldavik.webupdate.client
         else if (m_updateClient.Config.Type != UpdateType.SERVER
                  && fileName.ToUpper() != "TORVOTRO.DLL"
                  && fileName.ToUpper() != "DDSUPDATE.EXE"
-                 && fileName.ToUpper() != "DDSWEBUPDATEHELPER.EXE"
-                 && fileName.ToUpper() != "DDSLIB.DLL"
-                 && fileName.ToUpper() != "DDSLOGCSHARP.DLL"
-                 && fileName.ToUpper() != "DDSLOCALIZATIONCLR.DLL"
-                 && fileName.ToUpper() != "DDSXMLCLR.DLL"
+                 && fileName.ToUpper() != "WELDAVIKWEBUPDATEHELPER.EXE"
+                 && fileName.ToUpper() != "WELDAVIKLIB.DLL"
+                 && fileName.ToUpper() != "WELDAVIKLOGCSHARP.DLL"
+                 && fileName.ToUpper() != "WELDAVIKLOCALIZATIONCLR.DLL"
+                 && fileName.ToUpper() != "WELDAVIKXMLCLR.DLL"
                  && fileName.ToUpper() != "LOG4NET.DLL")
         {
           // Server installs copy nothing. The listed updater and library files are never copied

@@ -1,0 +1,98 @@
+// Stand-in of the maker's library ClrLib: a plain control of the host program, found and started
+// as an ordinary process.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace ClrLib
+{
+    public static class WeldavikApp
+    {
+        private const string WEBUPDATE_PROCESS = "WeldavikUpdate";
+
+        public static IntPtr WeldavikAppWindowHandle = IntPtr.Zero;
+        public static string WeldavikMainLocation;
+        public static string ExeFolder;
+        public static string ExeFileName;
+        public static string ProcessName;
+
+        /// <summary>
+        /// True while a process named ProcessName runs.
+        /// </summary>
+        public static bool IsRunning()
+        {
+            return !string.IsNullOrEmpty(ProcessName) && HostProcesses().Any();
+        }
+
+        /// <summary>
+        /// True while another updater process runs.
+        /// </summary>
+        public static bool IsWebupdateRunning()
+        {
+            int self = Process.GetCurrentProcess().Id;
+            return Process.GetProcessesByName(WEBUPDATE_PROCESS).Any(p => p.Id != self);
+        }
+
+        /// <summary>
+        /// Ends the host's processes.
+        /// </summary>
+        public static void vClose()
+        {
+            foreach (Process process in HostProcesses())
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// Closes the host when asked (and waits for it when asked), then starts it again from
+        /// exeFolder with the arguments.
+        /// </summary>
+        public static void vRestart(string exeFolder, bool close, bool wait, string arguments, string resourcesDir, string iniDir)
+        {
+            if (close)
+            {
+                vClose();
+            }
+            while (wait && IsRunning())
+            {
+                Thread.Sleep(100);
+            }
+            string exe = Path.Combine(exeFolder, ExeFileName ?? ProcessName + ".exe");
+            Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false, WorkingDirectory = exeFolder });
+        }
+
+        private static Process[] HostProcesses()
+        {
+            int self = Process.GetCurrentProcess().Id;
+            return Process.GetProcessesByName(ProcessName ?? "").Where(p => p.Id != self).ToArray();
+        }
+    }
+
+    public interface IWeldavikFileLocations
+    {
+        string sIniPath { get; }
+        string ExePath { get; }
+    }
+
+    /// <summary>
+    /// The folders named by the host's main ini.
+    /// </summary>
+    public class WeldavikFileLocations : IWeldavikFileLocations
+    {
+        public WeldavikFileLocations(IFileSystem fileSystem, string pathToMainIni)
+        {
+            sIniPath = Path.GetDirectoryName(pathToMainIni);
+            using (var mainIni = new IniFile(fileSystem, pathToMainIni))
+            {
+                ExePath = mainIni.sGetValue("FileLocations", "ExeDir", "").Split(';')[0].TrimEnd('\\', '/');
+            }
+        }
+
+        public string sIniPath { get; private set; }
+        public string ExePath { get; private set; }
+    }
+}
