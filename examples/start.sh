@@ -1,13 +1,28 @@
 #!/usr/bin/env bash
-# Starts the built updater (install/Bin/WeldavikUpdate.exe) on the sample settings: a copy of
-# examples/settings in sample/, with the absolute paths of this checkout filled in. Further
-# arguments go to the updater (for example /install).
+# Runs the built installation (install/) on the sample settings, with the update server stand-in
+# serving the sample packages of examples/server on port 8090.
+#   examples/start.sh [ARGUMENTS]       starts WeldavikUpdate.exe; the arguments go to it (e.g. /install)
+#   examples/start.sh host CALL         starts the host example WeldavikHost.exe with CALL: startup,
+#                                       update, cancel or configure
+# The sample settings are examples/settings, copied once to sample/ with this checkout's absolute
+# paths filled in; remove sample/ to start afresh.
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 sample="$root/sample"
-mkdir -p "$sample"
-for ini in "$root"/examples/settings/*.ini; do
-    sed -e "s|@INSTALL@|$root/install|g" -e "s|@SETTINGS@|$sample|g" "$ini" > "$sample/$(basename "$ini")"
-done
-export TEMP="${TEMP:-/tmp}" MONO_IOMAP=all
-exec mono "$root/install/Bin/WeldavikUpdate.exe" /processName WeldavikHost /iniFileLocation "$sample" "$@"
+if [ ! -d "$sample" ]; then
+    mkdir -p "$sample"
+    for ini in "$root"/examples/settings/*.ini; do
+        sed -e "s|@INSTALL@|$root/install|g" -e "s|@SETTINGS@|$sample|g" "$ini" > "$sample/$(basename "$ini")"
+    done
+fi
+export TEMP="${TEMP:-/tmp}" MONO_IOMAP=all LD_LIBRARY_PATH="$root/install/Bin"
+mono "$root/install/UpdateServer/UpdateServer.exe" 8090 "$root/examples/server" &
+server=$!
+trap 'kill $server' EXIT
+sleep 1
+if [ "$1" = host ]; then
+    if [ "$2" = configure ]; then target="$sample/WeldavikMain.ini"; else target="$sample"; fi
+    mono "$root/install/Bin/WeldavikHost.exe" "$2" "$target"
+else
+    mono "$root/install/Bin/WeldavikUpdate.exe" /processName WeldavikHost /iniFileLocation "$sample" "$@"
+fi

@@ -50,12 +50,19 @@ namespace weldavik.webupdate.client
         }
 
         /// <summary>
-        /// Runs the message loop that the click and close handlers end: OK when the balloon was
-        /// clicked.
+        /// Handles this thread's messages until the click or close handler ends the loop by hiding
+        /// the icon: OK when the balloon was clicked. (Under Mono, Application.ExitThread does not
+        /// reach a loop on a thread other than the program's first, so the loop watches the icon.)
         /// </summary>
         public DialogResult ShowDialog()
         {
-            Application.Run();
+            // Stays so when the icon is hidden from outside (HideIcons) instead of answered.
+            MessageResult = Result.MessageTimeout;
+            while (m_notifyIcon != null && m_notifyIcon.Visible)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(50);
+            }
             return MessageResult == Result.MessageClicked ? DialogResult.OK : DialogResult.Cancel;
         }
 
@@ -83,6 +90,12 @@ namespace weldavik.webupdate.client
 
         private void MessageClosed(object sender, System.EventArgs e)
         {
+            // A clicked balloon closes as well (Mono raises both); the click, which hid the icon,
+            // stands.
+            if (m_notifyIcon == null || !m_notifyIcon.Visible)
+            {
+                return;
+            }
             MessageResult = Result.MessageClosed;
             m_notifyIcon.Visible = false;
             Application.ExitThread();

@@ -909,7 +909,6 @@ namespace weldavik.webupdate.client
         {
             if (pbProgress.InvokeRequired)
             {
-                Application.ExitThread();
                 try
                 {
                     pbProgress.Invoke(new ExitAppDelegate(ExitApp));
@@ -1127,7 +1126,7 @@ namespace weldavik.webupdate.client
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 CreateNoWindow = true,
-                FileName = "\"" + Config.ExeDir + "\\WeldavikWebUpdateHelper.exe\""
+                FileName = Config.ExeDir + "\\WeldavikWebUpdateHelper.exe"
             };
             startInfo.Arguments = "/browse \"" + e.Link.LinkData.ToString().Replace("\"", "") + "\"";
             using (Process exeProcess = Process.Start(startInfo))
@@ -1334,7 +1333,7 @@ namespace weldavik.webupdate.client
                         MessageBox.Show(text + Environment.NewLine + "Your installation is date: " + Config.DateOfLastUpdate.ToShortDateString() + "." + Environment.NewLine + "Supported installation date by patch is " + patchDate.ToShortDateString() + " or newer.", "DDScad Patch");
                         CleanUp();
                         Console.Error.WriteLine(text);
-                        ExitApp();
+                        Application.Exit();
                         return;
                     }
                     var patches = Directory.GetFiles(PatchPath, "*upd");
@@ -1587,6 +1586,8 @@ namespace weldavik.webupdate.client
             m_log.Fatal("Update package corrupt: " + pathToPackage, e);
             ShowMessage(Config.Localization.Localize("Update_package_corrupt") + Environment.NewLine, Config.Localization.Localize("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             Environment.ExitCode = 1;
+            // Closing restores the backed-up ini folder, which would take back the count above.
+            m_doCleanUp = false;
             ExitApp();
         }
 
@@ -1798,7 +1799,7 @@ namespace weldavik.webupdate.client
 
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo.CreateNoWindow = true;
-                process.StartInfo.FileName = "\"" + exeDir + "\\WebUpdateTemp.exe\"";
+                process.StartInfo.FileName = exeDir + "\\WebUpdateTemp.exe";
                 process.StartInfo.Arguments = "/checkNewUpdateFiles" +
                     " /webresDir \"" + Config.ResourcesDir + "\"";
                 if (m_log.IsDebugEnabled)

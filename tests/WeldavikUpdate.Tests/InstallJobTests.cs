@@ -54,12 +54,7 @@ namespace weldavik.webupdate.client.tests
             {
                 string patch = WritePatch(installation, new DateTime(2026, 6, 1));
 
-                installation.Run(Mode.InstallPatch, patch, client =>
-                {
-                    Form message = null;
-                    Installation.WaitFor(() => (message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "DDScad Patch")) != null);
-                    message.BeginInvoke(new Action(message.Close));
-                });
+                Installation.RunExe("/iniFileLocation \"" + installation.IniDir + "\" /patchPath \"" + patch + "\"", "DDScad Patch");
 
                 Assert.False(Directory.Exists(Path.Combine(installation.AppDir, "Docs")));
                 Assert.Null(installation.Cip("Success"));

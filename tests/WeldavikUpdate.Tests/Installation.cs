@@ -4,11 +4,16 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using ClrLib;
+using weldavik.webupdate.server;
 using Xunit;
 
 namespace weldavik.webupdate.client.tests
@@ -28,6 +33,10 @@ namespace weldavik.webupdate.client.tests
         public string AppDir { get { return Path.Combine(Root, "App"); } }
         public string VerIni { get { return Path.Combine(IniDir, "WeldavikVer.ini"); } }
         public string CipIni { get { return Path.Combine(IniDir, "WeldavikCip.ini"); } }
+        public string ServerDir { get { return Path.Combine(Root, "server"); } }
+        public string ExePath = UpdaterExe;
+        private UpdateServer m_server;
+        private readonly List<string> m_catalogue = new List<string>();
 
         public Installation(string updateType = null, string url = "http://127.0.0.1:1")
         {
@@ -42,6 +51,7 @@ namespace weldavik.webupdate.client.tests
 
         public void Dispose()
         {
+            m_server?.Dispose();
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
@@ -88,6 +98,61 @@ namespace weldavik.webupdate.client.tests
         }
 
         /// <summary>
+        /// Starts the update server on a free port of this machine and points [Base] URL and
+        /// [Update] InternAddress at it.
+        /// </summary>
+        public void StartServer()
+        {
+            Directory.CreateDirectory(ServerDir);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            WriteCatalogue();
+            m_server = new UpdateServer(port, ServerDir);
+            File.WriteAllText(VerIni, File.ReadAllText(VerIni).Replace("URL=http://127.0.0.1:1", "URL=http://127.0.0.1:" + port)
+                .Replace("[Update]\n", "[Update]\nInternAddress=127.0.0.1:" + port + "\n"));
+        }
+
+        /// <summary>
+        /// Puts a package on the server, encrypted with the updater's default key, or with its own
+        /// key when ownKey is given; its file goes to App/Docs.
+        /// </summary>
+        public void ServerPackage(string id, string component, string language, string version, string ownKey, string attributes, string fileName, string text)
+        {
+            Directory.CreateDirectory(ServerDir);
+            string file = Path.Combine(ServerDir, id + ".upd");
+            WritePackage(file, fileName, text);
+            Encrypt(file, ownKey ?? "<DEFAULT_PACKAGE_KEY>");
+            m_catalogue.Add("<Update id=\"" + id + "\" file=\"" + id + ".upd\" component=\"" + component + "\" language=\"" + language + "\" version=\"" + version +
+                "\" critical=\"false\" encrypted=\"" + (ownKey == null ? "0" : "1") + "\"" + (ownKey == null ? "" : " key=\"" + ownKey + "\"") +
+                " timestamp=\"2026-0" + version + "-01 10:00:00\" " + attributes + " />");
+            WriteCatalogue();
+        }
+
+        private void WriteCatalogue()
+        {
+            File.WriteAllText(Path.Combine(ServerDir, "catalogue.xml"), "<Catalogue>" + string.Join("", m_catalogue) + "</Catalogue>");
+        }
+
+        /// <summary>
+        /// Encrypts a file as the updater's Crypt reads it: WUPK, the IV, then AES-256-CBC under the
+        /// SHA-256 of the key.
+        /// </summary>
+        public static void Encrypt(string path, string key)
+        {
+            byte[] plain = File.ReadAllBytes(path);
+            using (var aes = Aes.Create())
+            using (var sha = SHA256.Create())
+            {
+                aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(key));
+                aes.GenerateIV();
+                byte[] cipher = aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length);
+                File.WriteAllBytes(path, Encoding.ASCII.GetBytes("WUPK").Concat(aes.IV).Concat(cipher).ToArray());
+            }
+        }
+
+        /// <summary>
         /// The settings as the updater reads them at its start.
         /// </summary>
         public UpdateConfig NewConfig()
@@ -105,8 +170,8 @@ namespace weldavik.webupdate.client.tests
             for (int i = 0; i < idsComponentsAndVersions.Length; i += 3)
             {
                 string id = idsComponentsAndVersions[i];
-                long size = File.Exists(Path.Combine(UpdateDir, id + ".upd")) ? new FileInfo(Path.Combine(UpdateDir, id + ".upd")).Length : 1000;
-                updates += "<Update id=\"" + id + "\" fileSize=\"" + size + "\" link=\"http://127.0.0.1:1/files/" + id + ".upd\" critical=\"false\" " +
+                string package = File.Exists(Path.Combine(UpdateDir, id + ".upd")) ? Path.Combine(UpdateDir, id + ".upd") : Path.Combine(ServerDir, id + ".upd");
+                updates += "<Update id=\"" + id + "\" fileSize=\"" + new FileInfo(package).Length + "\" link=\"http://127.0.0.1:1/" + id + ".upd\" critical=\"false\" " +
                     "encrypted=\"0\" component=\"" + idsComponentsAndVersions[i + 1] + "\" language=\"EN\" version=\"" + idsComponentsAndVersions[i + 2] +
                     "\" timestamp=\"2026-03-04 10:00:00\" />";
             }
@@ -129,7 +194,7 @@ namespace weldavik.webupdate.client.tests
             {
                 try
                 {
-                    client = new UpdateClient(new InstalledFileSystem(), mode) { PatchPath = patchPath, IsSilent = true };
+                    client = new UpdateClient(new InstalledFileSystem { ExePath = ExePath }, mode) { PatchPath = patchPath, IsSilent = true };
                     created.Set();
                     if (client.CurrentMode != Mode.DoNothing)
                     {
@@ -152,13 +217,20 @@ namespace weldavik.webupdate.client.tests
         }
 
         /// <summary>
-        /// Starts the built WeldavikUpdate.exe with the arguments and waits for it to end.
+        /// Starts the built WeldavikUpdate.exe with the arguments, answers the window with the title
+        /// answerWindow as a user would (Return), and waits for the updater to end.
         /// </summary>
-        public static void RunExe(string arguments)
+        public static void RunExe(string arguments, string answerWindow = null)
         {
             var start = new ProcessStartInfo("mono", "\"" + UpdaterExe + "\" " + arguments) { UseShellExecute = false };
             using (var process = Process.Start(start))
             {
+                if (answerWindow != null)
+                {
+                    var answer = Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --name \"^" + answerWindow + "$\" windowfocus --sync key Return") { UseShellExecute = false });
+                    answer.WaitForExit();
+                    Assert.True(answer.ExitCode == 0, "no window " + answerWindow);
+                }
                 Assert.True(process.WaitForExit(60000), "WeldavikUpdate.exe did not finish");
             }
         }
@@ -195,7 +267,8 @@ namespace weldavik.webupdate.client.tests
         private class InstalledFileSystem : IFileSystem
         {
             private readonly FileSystem m_fileSystem = new FileSystem();
-            public string GetApplicationExecutablePath() { return UpdaterExe; }
+            public string ExePath = UpdaterExe;
+            public string GetApplicationExecutablePath() { return ExePath; }
             public string[] GetFiles(string folder) { return m_fileSystem.GetFiles(folder); }
             public void Copy(string source, string destination, bool overwrite) { m_fileSystem.Copy(source, destination, overwrite); }
             public void SaveXmlDocument(string path, XmlDocument document) { m_fileSystem.SaveXmlDocument(path, document); }
