@@ -909,6 +909,8 @@ namespace weldavik.webupdate.client
         {
             if (pbProgress.InvokeRequired)
             {
+                // The UI thread exits the application; ending this thread's loop first would, under
+                // Mono, end the UI loop before it takes the call below.
                 try
                 {
                     pbProgress.Invoke(new ExitAppDelegate(ExitApp));
