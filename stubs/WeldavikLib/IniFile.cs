@@ -12,10 +12,8 @@ namespace ClrLib
         string sGetValue(string section, string key);
         string sGetValue(string section, string key, string defaultValue);
         void vWriteEntry(string section, string key, string value);
-        void vAddEntry(string section, string key, string value, bool overwrite);
         void vDeleteEntry(string section, string key);
         List<IniFile.Entry> GetValues(string section);
-        IniFile.Entry GetEntry(string section, string key);
         void vSave();
     }
 

@@ -51,11 +51,10 @@ namespace ClrLib.Util
         {
             Byte,
             KiloByte,
-            MegaByte,
-            GigaByte
+            MegaByte
         }
 
-        private static readonly string[] Names = { "B", "KB", "MB", "GB" };
+        private static readonly string[] Names = { "B", "KB", "MB" };
 
         /// <summary>
         /// The size in the largest unit, up to maximalUnit, in which it is at least 1: 1536 gives

@@ -44,6 +44,6 @@ namespace System.Management
 
     public class PropertyData
     {
-        public object Value { get; set; }
+        public object Value { get; }
     }
 }
