@@ -161,7 +161,7 @@ namespace weldavik.webupdate.client.tests
             host.SetApartmentState(ApartmentState.STA);
             host.Start();
             WebUpdateView view = null;
-            Installation.WaitFor(() => (view = Application.OpenForms.OfType<WebUpdateView>().FirstOrDefault()) != null && view.Visible);
+            Installation.WaitFor(() => (view = Application.OpenForms.OfType<WebUpdateView>().FirstOrDefault()) != null && view.IsHandleCreated && view.Visible);
             view.Invoke(new Action(() => work(view)));
             Assert.True(host.Join(30000), "the dialog stayed open");
         }

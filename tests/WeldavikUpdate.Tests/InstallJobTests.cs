@@ -90,7 +90,7 @@ namespace weldavik.webupdate.client.tests
         internal static void ClickWhenEnabled(UpdateClient client, string buttonName)
         {
             var button = Installation.Field<Button>(client, buttonName);
-            Installation.WaitFor(() => button.Enabled && button.Visible);
+            Installation.WaitFor(() => client.IsHandleCreated && button.Enabled && button.Visible);
             client.Invoke(new Action(button.PerformClick));
         }
 

@@ -28,7 +28,7 @@ namespace weldavik.webupdate.client.tests
                 {
                     var assert = Installation.Field<AssertUI>(client, "m_assertUI");
                     var agree = Installation.Field<CheckBox>(assert, "cbAssert");
-                    Installation.WaitFor(() => agree.Visible);
+                    Installation.WaitFor(() => assert.IsHandleCreated && assert.Visible);
                     assert.Invoke(new Action(() => { agree.Checked = true; Installation.Field<Button>(assert, "btnNext").PerformClick(); }));
                     InstallJobTests.ClickWhenEnabled(client, "btnNext");
                 });
