@@ -59,7 +59,8 @@ namespace ClrLib
                 string line = rawLine.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    current = FindSection(line.Substring(1, line.Length - 2).Trim()) ?? AddSection(line.Substring(1, line.Length - 2).Trim());
+                    string name = line.Substring(1, line.Length - 2).Trim();
+                    current = FindSection(name) ?? AddSection(name);
                 }
                 else if (current != null && line.Contains("=") && !line.StartsWith(";"))
                 {
