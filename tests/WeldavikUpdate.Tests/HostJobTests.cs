@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -40,7 +41,7 @@ namespace weldavik.webupdate.client.tests
                 installation.ServerPackage("elp4", "ELP", "EN", "4", null, "", "elp.txt", "elp 4");
                 using (StartHost(installation, Installation.InstallDir, "startup"))
                 {
-                    Xdotool("search --sync --onlyvisible --name \"^New updates are available\" sleep 1 mousemove --window %1 20 20 click 1");
+                    Installation.Xdotool("search --sync --onlyvisible --name \"^New updates are available\" sleep 1 mousemove --window %1 20 20 click 1");
                     Installation.WaitFor(() => File.Exists(HelperLog(installation)));
                 }
 
@@ -58,11 +59,11 @@ namespace weldavik.webupdate.client.tests
             {
                 using (StartHost(installation, Installation.InstallDir, "update"))
                 {
-                    Xdotool("search --sync --name \"^Weldavik host$\"");
+                    Installation.Xdotool("search --sync --name \"^Weldavik host$\"");
                     string copy = Path.Combine(installation.Root, "tmp", "WELDAVIK-WU");
                     Assert.All(CopiedFiles, file => Assert.True(File.Exists(Path.Combine(copy, file)), file));
                     string started = Path.Combine(copy, "Exe", "WeldavikUpdate.exe") + " /processName WeldavikHost /iniFileLocation " + installation.IniDir;
-                    Installation.WaitFor(() => CommandLines().Contains(started));
+                    Installation.WaitFor(() => CommandLines().Values.Any(line => line.Contains(started)));
                     EndProcessesWith(copy);
                 }
             }
@@ -84,9 +85,9 @@ namespace weldavik.webupdate.client.tests
 
                 using (StartHost(installation, copyOfInstallation, "update"))
                 {
-                    Xdotool("search --sync --name \"^Weldavik host$\"");
+                    Installation.Xdotool("search --sync --name \"^Weldavik host$\"");
                     Thread.Sleep(1000);
-                    Assert.DoesNotContain(Path.Combine(installation.Root, "tmp", "WELDAVIK-WU"), CommandLines());
+                    Assert.DoesNotContain(CommandLines().Values, line => line.Contains(Path.Combine(installation.Root, "tmp", "WELDAVIK-WU")));
                 }
             }
         }
@@ -190,36 +191,28 @@ namespace weldavik.webupdate.client.tests
             return new Host(Process.Start(start));
         }
 
-        private static void Xdotool(string arguments)
+        /// <summary>
+        /// The command lines of this machine's processes, by process id.
+        /// </summary>
+        private static Dictionary<int, string> CommandLines()
         {
-            using (var xdotool = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + arguments) { UseShellExecute = false }))
-            {
-                xdotool.WaitForExit();
-                Assert.True(xdotool.ExitCode == 0, "xdotool " + arguments);
-            }
-        }
-
-        private static string CommandLines()
-        {
-            return string.Join("\n", Directory.GetDirectories("/proc").Select(folder =>
-            {
-                try { return File.ReadAllText(Path.Combine(folder, "cmdline")).Replace('\0', ' '); }
-                catch (Exception) { return ""; }
-            }));
-        }
-
-        private static void EndProcessesWith(string text)
-        {
+            var commandLines = new Dictionary<int, string>();
             foreach (string folder in Directory.GetDirectories("/proc"))
             {
                 try
                 {
-                    if (File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(text))
-                    {
-                        Process.GetProcessById(int.Parse(Path.GetFileName(folder))).Kill();
-                    }
+                    commandLines[int.Parse(Path.GetFileName(folder))] = File.ReadAllText(Path.Combine(folder, "cmdline")).Replace('\0', ' ');
                 }
                 catch (Exception) { }
+            }
+            return commandLines;
+        }
+
+        private static void EndProcessesWith(string text)
+        {
+            foreach (var process in CommandLines().Where(p => p.Value.Contains(text)))
+            {
+                try { Process.GetProcessById(process.Key).Kill(); } catch (Exception) { }
             }
         }
 

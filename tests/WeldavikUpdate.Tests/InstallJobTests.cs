@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Windows.Forms;
 using Xunit;
 
 namespace weldavik.webupdate.client.tests
@@ -75,7 +73,7 @@ namespace weldavik.webupdate.client.tests
                 Installation.WritePackage(Path.Combine(sharedUpdates, "new.zupd"), "new.txt", "new");
                 File.WriteAllLines(Path.Combine(installation.IniDir, "installed.dat"), new[] { Path.Combine(sharedUpdates, "old.zupd") });
 
-                installation.Run(Mode.DownloadAndInstall, null, client => ClickWhenEnabled(client, "btnNext"));
+                installation.Run(Mode.DownloadAndInstall, null, client => Installation.ClickWhenEnabled(client, "btnNext"));
 
                 Assert.True(File.Exists(Path.Combine(installation.AppDir, "Docs", "new.txt")));
                 Assert.False(File.Exists(Path.Combine(installation.AppDir, "Docs", "old.txt")));
@@ -85,13 +83,6 @@ namespace weldavik.webupdate.client.tests
                 Assert.Equal("2", installation.Ver("Ard", "Elp"));
                 Assert.True(File.Exists(Path.Combine(sharedUpdates, "new.zupd")));
             }
-        }
-
-        internal static void ClickWhenEnabled(UpdateClient client, string buttonName)
-        {
-            var button = Installation.Field<Button>(client, buttonName);
-            Installation.WaitFor(() => client.IsHandleCreated && button.Enabled && button.Visible);
-            client.Invoke(new Action(button.PerformClick));
         }
 
         /// <summary>

@@ -227,12 +227,29 @@ namespace weldavik.webupdate.client.tests
             {
                 if (answerWindow != null)
                 {
-                    var answer = Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --name \"^" + answerWindow + "$\" windowfocus --sync key Return") { UseShellExecute = false });
-                    answer.WaitForExit();
-                    Assert.True(answer.ExitCode == 0, "no window " + answerWindow);
+                    Xdotool("search --sync --name \"^" + answerWindow + "$\" windowfocus --sync key Return");
                 }
                 Assert.True(process.WaitForExit(60000), "WeldavikUpdate.exe did not finish");
             }
+        }
+
+        /// <summary>
+        /// Works the windows as a user would, through xdotool; fails when it finds no window in 30 s.
+        /// </summary>
+        public static void Xdotool(string arguments)
+        {
+            using (var xdotool = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + arguments) { UseShellExecute = false }))
+            {
+                xdotool.WaitForExit();
+                Assert.True(xdotool.ExitCode == 0, "xdotool " + arguments);
+            }
+        }
+
+        public static void ClickWhenEnabled(UpdateClient client, string buttonName)
+        {
+            var button = Field<Button>(client, buttonName);
+            WaitFor(() => client.IsHandleCreated && button.Enabled && button.Visible);
+            client.Invoke(new Action(button.PerformClick));
         }
 
         public static T Field<T>(object owner, string name)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -30,7 +29,7 @@ namespace weldavik.webupdate.client.tests
                     var agree = Installation.Field<CheckBox>(assert, "cbAssert");
                     Installation.WaitFor(() => assert.IsHandleCreated && assert.Visible);
                     assert.Invoke(new Action(() => { agree.Checked = true; Installation.Field<Button>(assert, "btnNext").PerformClick(); }));
-                    InstallJobTests.ClickWhenEnabled(client, "btnNext");
+                    Installation.ClickWhenEnabled(client, "btnNext");
                 });
 
                 Assert.Equal("elp 4", File.ReadAllText(Path.Combine(installation.AppDir, "Docs", "elp.txt")));
@@ -57,7 +56,7 @@ namespace weldavik.webupdate.client.tests
 
                 installation.Run(Mode.DownloadAndInstall, null, client =>
                 {
-                    InstallJobTests.ClickWhenEnabled(client, "btnNext");
+                    Installation.ClickWhenEnabled(client, "btnNext");
                     Installation.WaitFor(() => File.ReadAllText(readme) == "new");
                     client.Invoke(new Action(Installation.Field<Button>(client, "btnCancel").PerformClick));
                 });
@@ -98,8 +97,8 @@ namespace weldavik.webupdate.client.tests
 
                 installation.Run(Mode.DownloadAndInstall, null, client =>
                 {
-                    InstallJobTests.ClickWhenEnabled(client, "btnNext");
-                    InstallJobTests.ClickWhenEnabled(client, "bntFinish");
+                    Installation.ClickWhenEnabled(client, "btnNext");
+                    Installation.ClickWhenEnabled(client, "bntFinish");
                 });
 
                 Assert.Equal("PK", File.ReadAllText(Path.Combine(installation.UpdateDir, "elp4.zupd")).Substring(0, 2));
@@ -121,8 +120,8 @@ namespace weldavik.webupdate.client.tests
 
                 installation.Run(Mode.DownloadAndInstall, null, client =>
                 {
-                    Assert.True(Installation.Field<CheckBox>(client, "chSysInfo").Checked || WaitChecked(client));
-                    InstallJobTests.ClickWhenEnabled(client, "btnNext");
+                    Installation.WaitFor(() => Installation.Field<CheckBox>(client, "chSysInfo").Checked);
+                    Installation.ClickWhenEnabled(client, "btnNext");
                 });
 
                 Assert.Contains("S-1", File.ReadAllText(Path.Combine(installation.ServerDir, "sysinfo.xml")));
@@ -153,7 +152,7 @@ namespace weldavik.webupdate.client.tests
                 File.WriteAllText(Path.Combine(installation.ServerDir, "catalogue.xml"),
                     File.ReadAllText(Path.Combine(installation.ServerDir, "catalogue.xml")).Replace(" key=\"own key\"", ""));
 
-                installation.Run(Mode.DownloadAndInstall, null, client => InstallJobTests.ClickWhenEnabled(client, "btnNext"));
+                installation.Run(Mode.DownloadAndInstall, null, client => Installation.ClickWhenEnabled(client, "btnNext"));
 
                 Assert.False(File.Exists(Path.Combine(installation.UpdateDir, "elp4.upd")));
                 Assert.False(File.Exists(Path.Combine(installation.AppDir, "Docs", "elp.txt")));
@@ -194,13 +193,6 @@ namespace weldavik.webupdate.client.tests
             statistic.DownloadPieceOfPackage(102400);
             Assert.Equal(75, statistic.Percent);
             Assert.Equal(3 * 102400, statistic.DownloadedBytes);
-        }
-
-        private static bool WaitChecked(UpdateClient client)
-        {
-            var sysInfo = Installation.Field<CheckBox>(client, "chSysInfo");
-            Installation.WaitFor(() => sysInfo.Checked);
-            return true;
         }
     }
 }
