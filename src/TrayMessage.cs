@@ -4,8 +4,8 @@ using System.Windows.Forms;
 namespace weldavik.webupdate.client
 {
     /// <summary>
-    /// Shows one balloon in the tray. The click and close handlers end the message loop of the
-    /// current thread, so MessageResult can be read once that loop returns.
+    /// Shows one balloon in the tray. The click and close handlers hide the icon, which ends
+    /// ShowDialog, so MessageResult can be read once it returns.
     /// </summary>
     public class TrayMessage : System.IDisposable
     {
@@ -85,7 +85,6 @@ namespace weldavik.webupdate.client
             // Hiding the icon removes it from the tray right away instead of leaving it there
             // until the process exits.
             m_notifyIcon.Visible = false;
-            Application.ExitThread();
         }
 
         private void MessageClosed(object sender, System.EventArgs e)
@@ -98,7 +97,6 @@ namespace weldavik.webupdate.client
             }
             MessageResult = Result.MessageClosed;
             m_notifyIcon.Visible = false;
-            Application.ExitThread();
         }
 
         public void Dispose()

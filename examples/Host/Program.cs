@@ -4,6 +4,8 @@
 //   update INI_DIR     starts the updater from its copy in %TEMP%, then stays open as the running host
 //   cancel INI_DIR     cancels the restart of the host
 //   configure MAIN_INI shows the update settings
+// With no call or another one (the updater's restart: none, or /install) it opens its window as the
+// running host.
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -15,7 +17,7 @@ static class Program
     static void Main(string[] args)
     {
         IAdapter adapter = new Adapter();
-        switch (args[0])
+        switch (args.Length > 0 ? args[0] : "")
         {
             case "startup":
                 var window = new Form { Text = "Weldavik host" };
@@ -25,13 +27,15 @@ static class Program
                 break;
             case "update":
                 adapter.CheckForUpdatesAndDownload(Process.GetCurrentProcess().ProcessName, args[1]);
-                Application.Run(new Form { Text = "Weldavik host" });
-                break;
+                goto default;
             case "cancel":
                 adapter.CancelRestartOfApplication(args[1]);
                 break;
             case "configure":
                 adapter.Configure(args[1]);
+                break;
+            default:
+                Application.Run(new Form { Text = "Weldavik host" });
                 break;
         }
     }

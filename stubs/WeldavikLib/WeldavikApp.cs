@@ -23,7 +23,7 @@ namespace ClrLib
         /// </summary>
         public static bool IsRunning()
         {
-            return !string.IsNullOrEmpty(ProcessName) && HostProcesses().Any();
+            return ProcessesNamed(ProcessName).Any();
         }
 
         /// <summary>
@@ -31,8 +31,7 @@ namespace ClrLib
         /// </summary>
         public static bool IsWebupdateRunning()
         {
-            int self = Process.GetCurrentProcess().Id;
-            return Process.GetProcessesByName(WEBUPDATE_PROCESS).Any(p => p.Id != self);
+            return ProcessesNamed(WEBUPDATE_PROCESS).Any();
         }
 
         /// <summary>
@@ -40,7 +39,7 @@ namespace ClrLib
         /// </summary>
         public static void vClose()
         {
-            foreach (Process process in HostProcesses())
+            foreach (Process process in ProcessesNamed(ProcessName))
             {
                 process.Kill();
                 process.WaitForExit();
@@ -48,8 +47,8 @@ namespace ClrLib
         }
 
         /// <summary>
-        /// Closes the host when asked (and waits for it when asked), then starts it again from
-        /// exeFolder with the arguments.
+        /// Closes the host when asked (and waits for it when asked), then starts it again, the
+        /// program that ProcessName names in exeFolder, with the arguments.
         /// </summary>
         public static void vRestart(string exeFolder, bool close, bool wait, string arguments, string resourcesDir, string iniDir)
         {
@@ -61,14 +60,35 @@ namespace ClrLib
             {
                 Thread.Sleep(100);
             }
-            string exe = Path.Combine(exeFolder, ExeFileName ?? ProcessName + ".exe");
+            string exe = Path.Combine(exeFolder, ProcessName + ".exe");
             Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false, WorkingDirectory = exeFolder });
         }
 
-        private static Process[] HostProcesses()
+        private static Process[] ProcessesNamed(string name)
         {
             int self = Process.GetCurrentProcess().Id;
-            return Process.GetProcessesByName(ProcessName ?? "").Where(p => p.Id != self).ToArray();
+            return Process.GetProcesses().Where(p => !string.IsNullOrEmpty(name) && p.Id != self && ProgramName(p) == name).ToArray();
+        }
+
+        /// <summary>
+        /// The program that a process runs. Under Mono a program runs in a process of the runtime
+        /// ("mono NAME.exe ..."), so there its command line names the program.
+        /// </summary>
+        private static string ProgramName(Process process)
+        {
+            string commandLine = "/proc/" + process.Id + "/cmdline";
+            try
+            {
+                string[] arguments = File.Exists(commandLine) ? File.ReadAllText(commandLine).Split('\0') : new[] { "" };
+                return Path.GetFileName(arguments[0]).StartsWith("mono")
+                    ? Path.GetFileNameWithoutExtension(arguments.Skip(1).FirstOrDefault(argument => !argument.StartsWith("-")) ?? "")
+                    : process.ProcessName;
+            }
+            catch (Exception)
+            {
+                // The process has ended meanwhile.
+                return null;
+            }
         }
     }
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using ClrLib;
 using weldavik.webupdate.client.configuration;
 using Xunit;
 
@@ -39,10 +40,12 @@ namespace weldavik.webupdate.client.tests
                 Assert.False(File.Exists(Path.Combine(installation.UpdateDir, "updates.xml")));
 
                 installation.ServerPackage("elp4", "ELP", "EN", "4", null, "", "elp.txt", "elp 4");
-                using (StartHost(installation, Installation.InstallDir, "startup"))
+                using (var host = StartHost(installation, Installation.InstallDir, "startup"))
                 {
                     Installation.Xdotool("search --sync --onlyvisible --name \"^New updates are available\" sleep 1 mousemove --window %1 20 20 click 1");
                     Installation.WaitFor(() => File.Exists(HelperLog(installation)));
+                    Thread.Sleep(1000);
+                    Assert.True(host.IsRunning, "the host quit after the click");
                 }
 
                 Assert.Contains("elp4", File.ReadAllText(Path.Combine(installation.UpdateDir, "updates.xml")));
@@ -89,6 +92,57 @@ namespace weldavik.webupdate.client.tests
                     Thread.Sleep(1000);
                     Assert.DoesNotContain(CommandLines().Values, line => line.Contains(Path.Combine(installation.Root, "tmp", "WELDAVIK-WU")));
                 }
+            }
+        }
+
+        [Fact]
+        public void CloseAndInstallAfterTheDownloadRestartsTheHostOnceInstalled()
+        {
+            using (var installation = new Installation())
+            {
+                string bin = CopyBin(installation);
+                installation.ServerPackage("elp4", "ELP", "EN", "4", null, "", "elp.txt", "elp 4");
+                installation.StartServer();
+
+                installation.Run(Mode.DownloadAndInstall, null, client =>
+                {
+                    WeldavikApp.ProcessName = "WeldavikHost";
+                    Installation.WaitFor(() => client.IsHandleCreated);
+                    client.Invoke(new Action(() => Installation.Field<RadioButton>(client, "rbCloseDownloadInstall").Checked = true));
+                    Installation.ClickWhenEnabled(client, "btnNext");
+                });
+
+                Assert.Equal("elp 4", File.ReadAllText(Path.Combine(installation.AppDir, "Docs", "elp.txt")));
+                Installation.WaitFor(() => CommandLines().Values.Any(line => line.Contains(Path.Combine(bin, "WeldavikHost.exe"))));
+                Assert.DoesNotContain(CommandLines().Values, line => line.Contains(Path.Combine(bin, "WeldavikUpdate.exe")));
+                EndProcessesWith(bin);
+            }
+        }
+
+        [Fact]
+        public void DownloadWithTheHostRunningOffersToInstallNowAndYesRestartsTheHostToInstall()
+        {
+            using (var installation = new Installation())
+            {
+                string bin = CopyBin(installation);
+                installation.ServerPackage("elp4", "ELP", "EN", "4", null, "", "elp.txt", "elp 4");
+                installation.StartServer();
+
+                installation.Run(Mode.DownloadAndInstall, null, client =>
+                {
+                    Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "WeldavikHost.exe") + "\"") { UseShellExecute = false }).Dispose();
+                    Installation.Xdotool("search --sync --onlyvisible --name \"^Weldavik host$\"");
+                    WeldavikApp.ProcessName = "WeldavikHost";
+                    Installation.ClickWhenEnabled(client, "btnNext");
+                    Installation.WaitFor(() => client.CurrentMode == Mode.DoInstall);
+                    Installation.ClickWhenEnabled(client, "bntFinish");
+                });
+
+                Installation.WaitFor(() => CommandLines().Values.Any(line => line.Contains(Path.Combine(bin, "WeldavikHost.exe") + " /install")));
+                Assert.Single(CommandLines().Values, line => line.Contains(Path.Combine(bin, "WeldavikHost.exe")));
+                Assert.Contains("elp4", File.ReadAllText(Path.Combine(installation.UpdateDir, "updates.xml")));
+                Assert.False(File.Exists(Path.Combine(installation.AppDir, "Docs", "elp.txt")));
+                EndProcessesWith(bin);
             }
         }
 
@@ -172,6 +226,19 @@ namespace weldavik.webupdate.client.tests
             Installation.Field<Button>(view, button).PerformClick();
         }
 
+        /// <summary>
+        /// Copies the installation's Bin, with the host example, into the test's App/Bin.
+        /// </summary>
+        private static string CopyBin(Installation installation)
+        {
+            string bin = Path.Combine(installation.AppDir, "Bin");
+            foreach (string file in Directory.GetFiles(Path.Combine(Installation.InstallDir, "Bin")))
+            {
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            }
+            return bin;
+        }
+
         private static string HelperLog(Installation installation)
         {
             return Path.Combine(installation.Root, "tmp", "WeldavikWebUpdateHelper.log");
@@ -220,6 +287,7 @@ namespace weldavik.webupdate.client.tests
         {
             private readonly Process m_process;
             public Host(Process process) { m_process = process; }
+            public bool IsRunning { get { return !m_process.HasExited; } }
             public void Dispose() { if (!m_process.HasExited) { m_process.Kill(); } m_process.WaitForExit(); m_process.Dispose(); }
         }
     }

@@ -227,7 +227,7 @@ namespace weldavik.webupdate.client.tests
             {
                 if (answerWindow != null)
                 {
-                    Xdotool("search --sync --name \"^" + answerWindow + "$\" windowfocus --sync key Return");
+                    Xdotool("search --sync --onlyvisible --name \"^" + answerWindow + "$\" windowfocus --sync key Return");
                 }
                 Assert.True(process.WaitForExit(60000), "WeldavikUpdate.exe did not finish");
             }
