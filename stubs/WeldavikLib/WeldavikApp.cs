@@ -66,8 +66,12 @@ namespace ClrLib
 
         private static Process[] ProcessesNamed(string name)
         {
+            if (string.IsNullOrEmpty(name))
+            {
+                return new Process[0];
+            }
             int self = Process.GetCurrentProcess().Id;
-            return Process.GetProcesses().Where(p => !string.IsNullOrEmpty(name) && p.Id != self && ProgramName(p) == name).ToArray();
+            return Process.GetProcesses().Where(p => p.Id != self && ProgramName(p) == name).ToArray();
         }
 
         /// <summary>
