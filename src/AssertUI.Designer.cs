@@ -157,7 +157,7 @@ namespace weldavik.webupdate.client
             // 
             // AssertUI
             // 
-            this.AutoScaleDimensions = new System.Drawing.SizeF(150F, 150F);
+            this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.ClientSize = new System.Drawing.Size(391, 281);
             this.Controls.Add(this.btnNext);
