@@ -92,13 +92,26 @@ namespace weldavik.webupdate.client
             string[] files = _fileSys.GetFiles(folder);
             foreach (string file in files)
             {
-                BackupFile(file);
+                // A file that can't be copied is logged by BackupFile and left out, as before.
+                try
+                {
+                    BackupFile(file);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
         public void BackupFile(String path)
         {
             String name = Str.sFilenameFromPath(path);
+            // A file of the same name from another folder gets a number ahead of its name, so the
+            // copies don't overwrite each other; the same path always gets the same name.
+            for (int i = 1; entries.Exists(e => e.FileName == name && e.Path != path); i++)
+            {
+                name = i + "_" + Str.sFilenameFromPath(path);
+            }
             Entry backup = new Entry(name, path);
 
             // List.Contains uses Entry.Equals, so the same name and path pair is copied only once.
@@ -106,7 +119,6 @@ namespace weldavik.webupdate.client
             {
                 // not backuped yet
 
-                entries.Add(backup);
                 try
                 {
                     if (_log.IsDebugEnabled)
@@ -114,6 +126,8 @@ namespace weldavik.webupdate.client
                         _log.Debug("Backuping " + path);
                     }
                     _fileSys.Copy(path, pathToBackupFolder + "\\" + name, true);
+                    // Listed only once copied, so restore and zip never name a missing file.
+                    entries.Add(backup);
 
                     XmlElement backupElement = this.contentXml.CreateElement(String.Empty, "Backup", String.Empty);
                     // "Backups" is the root element created in the constructor.
@@ -132,6 +146,8 @@ namespace weldavik.webupdate.client
                 catch (Exception exp)
                 {
                     _log.Error("Failed to backup " + path, exp);
+                    // The caller must not replace a file that has no backup.
+                    throw;
                 }
             }
             else

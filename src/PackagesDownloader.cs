@@ -140,7 +140,8 @@ namespace weldavik.webupdate.client
                     else
                     {
                         m_applicationCallbacks.Exit();
-                        return;
+                        // Ends the other packages' downloads too.
+                        throw new ExitApplicationException();
                     }
                 }
             } while (shouldTryAgain);
@@ -152,7 +153,7 @@ namespace weldavik.webupdate.client
             catch (ExitApplicationException)
             {
                 System.Windows.Forms.Application.Exit();
-                return;
+                throw;
             }
 
             m_statisticForDownloadingPackages.PackageDownloadHasCompleted(updatePackage.FileSize);
@@ -234,7 +235,7 @@ namespace weldavik.webupdate.client
             {
                 string progressLabelText = CreateProgressLabelText(statistic);
 
-                if (TimeSpan.FromTicks(DateTime.Now.Ticks - m_lastTimeLabelWasUpdated.Ticks).Seconds > 1)
+                if (TimeSpan.FromTicks(DateTime.Now.Ticks - m_lastTimeLabelWasUpdated.Ticks).TotalSeconds > 1)
                 {
                     m_progressBarCallbacks.SetLabel(progressLabelText);
                     m_lastTimeLabelWasUpdated = DateTime.Now;

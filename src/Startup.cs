@@ -39,10 +39,12 @@ namespace weldavik.webupdate.client
                     break;
             }
 
-            TrayMessage ui = new TrayMessage(updateConfig.ProductName, ballonText);
-            if (ui.ShowDialog() == DialogResult.OK)
+            using (TrayMessage ui = new TrayMessage(updateConfig.ProductName, ballonText))
             {
-                return Result.PerformUpdates;
+                if (ui.ShowDialog() == DialogResult.OK)
+                {
+                    return Result.PerformUpdates;
+                }
             }
             
             return Result.PostponeChecking;

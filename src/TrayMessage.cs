@@ -28,7 +28,7 @@ namespace weldavik.webupdate.client
 
         public TrayMessage(string title, string message)
         {
-            if (title != "" && title != "")
+            if (title != "" && message != "")
             {
                 m_notifyIcon.Icon = Properties.Resources.web;
 
@@ -44,7 +44,9 @@ namespace weldavik.webupdate.client
             }
             else
             {
-                // With an empty title no balloon is shown, so the message loop is ended at once.
+                // With an empty title or text no balloon is shown, so the message loop is ended at
+                // once, and nothing was clicked.
+                MessageResult = Result.MessageTimeout;
                 Application.ExitThread();
             }
         }
@@ -73,7 +75,7 @@ namespace weldavik.webupdate.client
 
         public static void HideIcons()
         {
-            foreach (NotifyIcon icon in Icons)
+            foreach (NotifyIcon icon in Icons.ToArray())
             {
                 icon.Visible = false;
             }
@@ -114,6 +116,7 @@ namespace weldavik.webupdate.client
             {
                 if (m_notifyIcon != null)
                 {
+                    Icons.Remove(m_notifyIcon);
                     m_notifyIcon.Dispose();
                     m_notifyIcon = null;
                 }

@@ -982,7 +982,7 @@ namespace weldavik.webupdate.client
                 }
                 catch
                 {
-                    helper = Path.Combine(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), Guid.NewGuid().ToString()), "ddswebhelper.exe");
+                    helper = Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), Guid.NewGuid().ToString())).FullName, "ddswebhelper.exe");
                     File.Copy(Path.Combine(Config.ExeDir, "WeldavikWebUpdateHelper.exe"), helper, true);
                 }
                 var helperProcess = new Process();
@@ -1145,7 +1145,22 @@ namespace weldavik.webupdate.client
             m_progressMax = m_totalFileSize;
             m_progressStep = 4096;
 
-            startDownloadPackages();
+            // The key server's refusal is thrown on this thread, so it is caught here.
+            try
+            {
+                startDownloadPackages();
+            }
+            catch (InternServerConnectionException)
+            {
+                ShowMessage("Could not connect to intern weldavik web service." + Environment.NewLine + "Are you connected to VPN?", "Intern web update error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            catch (ExitApplicationException)
+            {
+                // The program exits: nothing more is downloaded or installed.
+                ExitApp();
+                return;
+            }
             
 
             if (chSysInfo.Checked)
@@ -1207,7 +1222,11 @@ namespace weldavik.webupdate.client
                     {
                         var innerComponent = component.Split('_');
 
-                        if (innerComponent.Length == 2)
+                        if (innerComponent.Length == 2 && innerComponent[1].ToUpper() == "OLD")
+                        {
+                            iniFile.vWriteEntry("Ard", component.Replace("_", "") + "_" + language, version);
+                        }
+                        else if (innerComponent.Length == 2)
                         {
                             iniFile.vWriteEntry("Ard", innerComponent[0], version);
                         }
@@ -1379,6 +1398,7 @@ namespace weldavik.webupdate.client
                             catch (Exception e)
                             {
                                 ExitCorruptWebUpdate(patch, e);
+                                return;
                             }
                         }
                         
@@ -1417,6 +1437,7 @@ namespace weldavik.webupdate.client
                         catch (Exception e)
                         {
                             ExitCorruptWebUpdate(path, e);
+                            return;
                         }
                         installedFiles.Add(path);
                         ProgressBarValue((int) ((((double) index)/count)*100));
@@ -1807,11 +1828,16 @@ namespace weldavik.webupdate.client
                 if (m_log.IsDebugEnabled)
                 {
                     m_log.Debug("Starting " + exeDir + "\\WeldavikWebUpdateHelper.exe " + process.StartInfo.Arguments);
-                    m_log.Debug(String.Format("Started helper : {0}", process.Start()));
+                }
+                bool started = process.Start();
+                if (m_log.IsDebugEnabled)
+                {
+                    m_log.Debug(String.Format("Started helper : {0}", started));
                 }
             }
-            catch
+            catch (Exception e)
             {
+                m_log.Error(e.Message, e);
             }
         }
 
@@ -1893,15 +1919,8 @@ namespace weldavik.webupdate.client
                             m_log.Debug("Closing WELDAVIK");
                         WeldavikApp.vClose();
                     }
-                    try
-                    {
-                        m_thread = new Thread(DownloadUpdates);
-                        m_thread.Start();
-                    }
-                    catch (InternServerConnectionException)
-                    {
-                        ShowMessage("Could not connect to intern weldavik web service." + Environment.NewLine + "Are you connected to VPN?", "Intern web update error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
+                    m_thread = new Thread(DownloadUpdates);
+                    m_thread.Start();
                 }
             }
         }

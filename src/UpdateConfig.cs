@@ -201,12 +201,12 @@ namespace weldavik.webupdate.client
             Language = weldavikVerIni.sGetValue("Base", "Language", "");
 
             // Each Base key containing an underscore adds its prefix in upper case, once only, so
-            // Mep_A and mep_B give a single MEP.
+            // Mep_A and mep_B give a single MEP; Base_ keys in any case add none.
             foreach (IniFile.Entry item in weldavikVerIni.GetValues("Base"))
             {
                 var componentKey = item.Key.Split('_');
 
-                if (componentKey.Length > 1 && componentKey[0] != "BASE")
+                if (componentKey.Length > 1 && componentKey[0].ToUpper() != "BASE")
                 {
                     if (!Components.Contains(componentKey[0].ToUpper()))
                     {
@@ -455,8 +455,10 @@ namespace weldavik.webupdate.client
             IniDir = initIniDirFromFileOverride();
             if (IniDir == null)
             {
-                RegistryKey registryKey = GetRegistryKeyForApplication(firstSubKeyName, secondSubKeyName);
-                IniDir = RemoveLastSlash(registryKey.GetValue("IniFileLocation").ToString());
+                using (RegistryKey registryKey = GetRegistryKeyForApplication(firstSubKeyName, secondSubKeyName))
+                {
+                    IniDir = RemoveLastSlash(registryKey.GetValue("IniFileLocation").ToString());
+                }
             }
             if (m_logger.IsDebugEnabled)
             {
@@ -496,6 +498,7 @@ namespace weldavik.webupdate.client
             }
             if (registryKey.GetValue("IniFileLocation") == null)
             {
+                registryKey.Dispose();
                 throw new RegEntryMissingIniFileLocationException($"HKEY_LOCAL_MACHINE\\{subKeyName}");
             }
 

@@ -386,6 +386,7 @@ namespace weldavik.webupdate.client
       }
 
       rk.SetValue(path, value, RegistryValueKind.DWord);
+      rk.Close();
     }
 
     /// <summary>
@@ -531,6 +532,7 @@ namespace weldavik.webupdate.client
 
       p.Start();
       p.WaitForExit();
+      p.Dispose();
     }
   }
 }

@@ -116,10 +116,11 @@ namespace weldavik.webupdate.client.configuration
         {
             // Browsing starts from the stored path, not from text typed in the box.
             m_folderBrowserDialog.SelectedPath = m_controller.getUpdatePath();
-            m_folderBrowserDialog.ShowDialog();
-            // The dialog result is not checked. After Cancel, SelectedPath still holds the stored
-            // path, so any typed text is replaced by it.
-            textBox_UpdateDir.Text = m_folderBrowserDialog.SelectedPath;
+            // Cancel keeps the text in the box.
+            if (m_folderBrowserDialog.ShowDialog() == DialogResult.OK)
+            {
+                textBox_UpdateDir.Text = m_folderBrowserDialog.SelectedPath;
+            }
         }
 
         protected override void Dispose(bool disposing)

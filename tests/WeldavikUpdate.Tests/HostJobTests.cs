@@ -197,6 +197,17 @@ namespace weldavik.webupdate.client.tests
         }
 
         [Fact]
+        public void BalloonWithoutTitleOrTextShowsNothingAndReportsNoClick()
+        {
+            using (var untitled = new TrayMessage("", "New updates"))
+            using (var empty = new TrayMessage("Weldavik", ""))
+            {
+                Assert.NotEqual(TrayMessage.Result.MessageClicked, untitled.MessageResult);
+                Assert.False(Installation.Field<NotifyIcon>(empty, "m_notifyIcon").Visible);
+            }
+        }
+
+        [Fact]
         public void ClosingHidesTheBalloonIcon()
         {
             using (var balloon = new TrayMessage("Weldavik", "New updates"))

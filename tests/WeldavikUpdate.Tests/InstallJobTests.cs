@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
+using weldavik.core.log;
 using Xunit;
 
 namespace weldavik.webupdate.client.tests
@@ -27,6 +30,25 @@ namespace weldavik.webupdate.client.tests
                 Assert.Equal("4.3.2026", installation.Ver("Base", "Date"));
                 Assert.Equal("1", installation.Cip("Success"));
                 Assert.False(File.Exists(Path.Combine(installation.UpdateDir, "updates.xml")));
+            }
+        }
+
+        [Fact]
+        public void InstallStartsTheHelperWithDebugLoggingOff()
+        {
+            using (var installation = new Installation())
+            {
+                File.Copy(Path.Combine(Installation.InstallDir, "Bin", "WeldavikWebUpdateHelper.exe"), Path.Combine(installation.AppDir, "Bin", "WeldavikWebUpdateHelper.exe"));
+                Installation.WritePackage(Path.Combine(installation.UpdateDir, "p1.upd"), "readme.txt", "new text");
+                installation.WriteUpdateList("p1", "ELP", "4");
+                string helperLog = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "WeldavikWebUpdateHelper.log");
+                File.Delete(helperLog);
+
+                installation.Run(Mode.Install, null, client =>
+                    ((Hierarchy)log4net.LogManager.GetRepository(typeof(LogManager).Assembly)).Root.Level = Level.Info);
+
+                Installation.WaitFor(() => File.Exists(helperLog));
+                Assert.StartsWith("/checkNewUpdateFiles", File.ReadAllText(helperLog));
             }
         }
 

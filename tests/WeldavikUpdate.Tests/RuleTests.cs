@@ -112,12 +112,38 @@ namespace weldavik.webupdate.client.tests
         }
 
         [Fact]
-        public void BackupZipHoldsTheBackedUpFilesAndTheirContentXml()
+        public void PackageInstallReplacesNoFileThatCannotBeBackedUp()
         {
             using (var installation = new Installation())
             {
+                string older = Path.Combine(installation.AppDir, "Docs", "older.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(older));
+                File.WriteAllText(older, "old");
+                File.SetLastWriteTime(older, new DateTime(2000, 1, 1));
+                string package = Path.Combine(installation.UpdateDir, "p.upd");
+                Installation.WritePackage(package, "older.txt", "new");
+                var client = new FakeClient(installation.NewConfig());
+                var backup = new BackupHandler(new FileSystem(), new ZipSystem(), DateTime.Today);
+                Directory.Delete(backup.PathToBackupFolder);
+
+                Assert.Throws<InstallAbortedException>(() => new ZipUpdate(client, package, client.Config.Localization).Install(client.Config.TargetDir, backup, "ELP"));
+
+                Assert.Equal("old", File.ReadAllText(older));
+                Assert.Empty(backup.Entries);
+            }
+        }
+
+        [Fact]
+        public void BackupZipAndRestoreKeepSameNamedFilesApart()
+        {
+            using (var installation = new Installation())
+            {
+                string sameName = Path.Combine(installation.AppDir, "WeldavikVer.ini");
+                File.WriteAllText(sameName, "other");
                 var backup = new BackupHandler(new FileSystem(), new ZipSystem(), DateTime.Today);
                 backup.BackupFile(installation.VerIni);
+                backup.BackupFile(sameName);
+                backup.BackupFile(sameName);
                 var progress = new Progress();
                 string zip = Path.Combine(installation.Root, "backup.zip");
 
@@ -125,12 +151,18 @@ namespace weldavik.webupdate.client.tests
 
                 using (var archive = ZipFile.OpenRead(zip))
                 {
-                    Assert.Equal(new[] { "WeldavikVer.ini", "content.xml" }, archive.Entries.Select(e => e.FullName));
+                    Assert.Equal(new[] { "WeldavikVer.ini", "1_WeldavikVer.ini", "content.xml" }, archive.Entries.Select(e => e.FullName));
                     var content = new XmlDocument();
                     content.Load(archive.GetEntry("content.xml").Open());
                     Assert.Equal(installation.VerIni, content["Backups"]["Backup"]["Path"].InnerText);
                 }
                 Assert.Equal(100, progress.Values.Last());
+                string settings = File.ReadAllText(installation.VerIni);
+                File.WriteAllText(installation.VerIni, "changed");
+                File.WriteAllText(sameName, "changed");
+                backup.RestoreAll();
+                Assert.Equal(settings, File.ReadAllText(installation.VerIni));
+                Assert.Equal("other", File.ReadAllText(sameName));
             }
         }
 

@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -93,6 +97,8 @@ namespace weldavik.webupdate.client.tests
                 Directory.CreateDirectory(Path.GetDirectoryName(clientsLog));
                 File.WriteAllText(clientsLog, "L-9;old\n");
                 installation.ServerPackage("elp4", "ELP", "EN", "4", null, "", "elp.txt", "elp 4");
+                installation.ServerPackage("elpold2", "ELP_OLD", "EN", "2", null, "", "old.txt", "old 2");
+                File.WriteAllText(installation.VerIni, File.ReadAllText(installation.VerIni).Replace("[Ard]\n", "[Ard]\nOldSupport=1\nElp=5\nElpOld_EN=1\n"));
                 installation.StartServer();
 
                 installation.Run(Mode.DownloadAndInstall, null, client =>
@@ -104,6 +110,8 @@ namespace weldavik.webupdate.client.tests
                 Assert.Equal("PK", File.ReadAllText(Path.Combine(installation.UpdateDir, "elp4.zupd")).Substring(0, 2));
                 Assert.False(Directory.Exists(Path.Combine(installation.AppDir, "Docs")));
                 Assert.Equal("4", installation.Ver("Base", "Elp_EN"));
+                Assert.Equal("2", installation.Ver("Ard", "ElpOld_EN"));
+                Assert.Equal("5", installation.Ver("Ard", "Elp"));
                 Assert.Equal("L-9;old", File.ReadAllText(Path.Combine(installation.ServerDir, "clog.log")).Trim());
                 Assert.False(File.Exists(clientsLog));
             }
@@ -157,6 +165,41 @@ namespace weldavik.webupdate.client.tests
                 Assert.False(File.Exists(Path.Combine(installation.UpdateDir, "elp4.upd")));
                 Assert.False(File.Exists(Path.Combine(installation.AppDir, "Docs", "elp.txt")));
                 Assert.Equal("3", installation.Ver("Base", "Elp_EN"));
+            }
+        }
+
+        [Fact]
+        public void PackageWhoseKeyServerDeniesAccessShowsTheKeyServerError()
+        {
+            using (var installation = new Installation())
+            using (var denying = new HttpListener())
+            {
+                installation.ServerPackage("elp4", "ELP", "EN", "4", "own key", "", "elp.txt", "elp 4");
+                installation.StartServer();
+                installation.WriteUpdateList("elp4", "ELP", "4");
+                string list = Path.Combine(installation.UpdateDir, "updates.xml");
+                File.WriteAllText(list, File.ReadAllText(list).Replace("encrypted=\"0\"", "encrypted=\"1\""));
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                denying.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                denying.Start();
+                new Thread(() =>
+                {
+                    var request = denying.GetContext();
+                    request.Response.StatusCode = 403;
+                    request.Response.Close();
+                }) { IsBackground = true }.Start();
+                File.WriteAllText(installation.VerIni, Regex.Replace(File.ReadAllText(installation.VerIni), "InternAddress=.*", "InternAddress=127.0.0.1:" + port));
+
+                using (var updater = Process.Start(new ProcessStartInfo("mono", "\"" + Installation.UpdaterExe + "\" /iniFileLocation \"" + installation.IniDir +
+                    "\" /mode DownloadAndInstallAuto") { UseShellExecute = false }))
+                {
+                    Installation.Xdotool("search --sync --onlyvisible --name \"^Intern web update error$\"");
+                    updater.Kill();
+                }
+                Assert.False(File.Exists(Path.Combine(installation.AppDir, "Docs", "elp.txt")));
             }
         }
 
