@@ -104,10 +104,7 @@ namespace weldavik.webupdate.client.tests
         public void StartServer()
         {
             Directory.CreateDirectory(ServerDir);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             WriteCatalogue();
             m_server = new UpdateServer(port, ServerDir);
             File.WriteAllText(VerIni, File.ReadAllText(VerIni).Replace("URL=http://127.0.0.1:1", "URL=http://127.0.0.1:" + port)
@@ -128,6 +125,18 @@ namespace weldavik.webupdate.client.tests
                 "\" critical=\"false\" encrypted=\"" + (ownKey == null ? "0" : "1") + "\"" + (ownKey == null ? "" : " key=\"" + ownKey + "\"") +
                 " timestamp=\"2026-0" + version + "-01 10:00:00\" " + attributes + " />");
             WriteCatalogue();
+        }
+
+        /// <summary>
+        /// A port of this machine that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private void WriteCatalogue()

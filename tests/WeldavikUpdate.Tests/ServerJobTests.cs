@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -179,10 +178,7 @@ namespace weldavik.webupdate.client.tests
                 installation.WriteUpdateList("elp4", "ELP", "4");
                 string list = Path.Combine(installation.UpdateDir, "updates.xml");
                 File.WriteAllText(list, File.ReadAllText(list).Replace("encrypted=\"0\"", "encrypted=\"1\""));
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = Installation.FreePort();
                 denying.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 denying.Start();
                 new Thread(() =>
