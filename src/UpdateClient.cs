@@ -549,18 +549,18 @@ namespace weldavik.webupdate.client
                 {
                     if (!Web.UnreachableServers.Contains(url))
                     {
-                        var client = new XmlDocument();
-                        client.LoadXml(Web.sHttpGetText(new ClrLibLogToWeldavikLogger(GetType()), url + "/updates", properties, false));
+                        var updatesFromServer = new XmlDocument();
+                        updatesFromServer.LoadXml(Web.sHttpGetText(new ClrLibLogToWeldavikLogger(GetType()), url + "/updates", properties, false));
 
                         // Validate xml
                         var veh = new ValidationEventHandler(ValidationError);
-                        var schemaLocManager = new XmlNamespaceManager(client.NameTable);
+                        var schemaLocManager = new XmlNamespaceManager(updatesFromServer.NameTable);
                         schemaLocManager.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchema-instance");
-                        XmlNode schemaLocNode = client.DocumentElement.SelectSingleNode("@xsi:schemaLocation", schemaLocManager);
-                        client.Schemas.Add(null, schemaLocNode.InnerText);
-                        client.Validate(veh);
+                        XmlNode schemaLocNode = updatesFromServer.DocumentElement.SelectSingleNode("@xsi:schemaLocation", schemaLocManager);
+                        updatesFromServer.Schemas.Add(null, schemaLocNode.InnerText);
+                        updatesFromServer.Validate(veh);
 
-                        foreach (XmlNode updateInfo in client["Updates"].ChildNodes)
+                        foreach (XmlNode updateInfo in updatesFromServer["Updates"].ChildNodes)
                         {
                             if (updateInfo.Attributes["fileSize"].Value == "0")
                                 throw new NullLengthUpdateException();

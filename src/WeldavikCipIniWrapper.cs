@@ -36,12 +36,12 @@ namespace weldavik.webupdate.client
 
         public void UpdateWithSuccess()
         {
-            incrementReportsSection(SUCCESS_ENTRY);
+            incrementReportsEntry(SUCCESS_ENTRY);
         }
 
         public void UpdateWithCorruptPackage()
         {
-            incrementReportsSection(PACKAGE_CORRUPT_ENTRY);
+            incrementReportsEntry(PACKAGE_CORRUPT_ENTRY);
         }
 
         private void writeReportsEntry(String entry, String value)
@@ -61,18 +61,18 @@ namespace weldavik.webupdate.client
         /// Reads, increments and writes within one open file. A missing or non-numeric value counts
         /// from 0, e.g. "abc" becomes 1 and "4" becomes 5.
         /// </summary>
-        private void incrementReportsSection(String entry)
+        private void incrementReportsEntry(String entry)
         {
             using (var iniFile = new IniFile(this.m_fileSystem, this.m_pathToWeldavikCipIni))
             {
-                int ultimateCounterValue;
-                if (!Int32.TryParse(iniFile.sGetValue(WEBUPDATE_SECTION, entry, "0"), out ultimateCounterValue))
+                int counterValue;
+                if (!Int32.TryParse(iniFile.sGetValue(WEBUPDATE_SECTION, entry, "0"), out counterValue))
                 {
-                    ultimateCounterValue = 0;
+                    counterValue = 0;
                 }
 
-                ultimateCounterValue += 1;
-                iniFile.vWriteEntry(WEBUPDATE_SECTION, entry, ultimateCounterValue.ToString());
+                counterValue += 1;
+                iniFile.vWriteEntry(WEBUPDATE_SECTION, entry, counterValue.ToString());
             }
         }
     }

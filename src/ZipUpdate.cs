@@ -332,8 +332,8 @@ namespace weldavik.webupdate.client
     {
       if (component.EndsWith("_OLD"))
       {
-        var valueIWant = m_updateClient.Config.Components.ToList().Find(x => x.StartsWith(component.Split('_')[0] + "_" /* ard_old -> ard */ ));
-        return valueIWant.Split('_')[1];
+        var configuredComponent = m_updateClient.Config.Components.ToList().Find(x => x.StartsWith(component.Split('_')[0] + "_" /* ard_old -> ard */ ));
+        return configuredComponent.Split('_')[1];
       }
 
       return null;
