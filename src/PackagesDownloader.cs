@@ -131,8 +131,7 @@ namespace weldavik.webupdate.client
                 }
                 catch (Web.ConnectionLostException)
                 {
-                    var showError = m_showMessageCallbacks.ShowErrorWithAbortRetryIgnore;
-                    if (showError(m_updateConfig.Localization.Localize("Connection_lost"), m_updateConfig.Localization.Localize("Error")) == System.Windows.Forms.DialogResult.Retry)
+                    if (m_showMessageCallbacks.ShowErrorWithAbortRetryIgnore(m_updateConfig.Localization.Localize("Connection_lost"), m_updateConfig.Localization.Localize("Error")) == System.Windows.Forms.DialogResult.Retry)
                     {
                         Web.UnreachableServers.Clear();
                         shouldTryAgain = true;

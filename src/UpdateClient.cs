@@ -291,7 +291,7 @@ namespace weldavik.webupdate.client
                     var packageFileInfo = new FileInfo(packagePath);
                     if (!File.Exists(packagePath) || Math.Abs(packageFileInfo.Length - updatesFileSize) > 100)
                     {
-                        m_totalFileSize += Convert.ToInt32(updatesFileSize);
+                        m_totalFileSize += updatesFileSize;
                     }
                 }
             }
@@ -857,8 +857,7 @@ namespace weldavik.webupdate.client
                 }
                 else
                 {
-                    var success = ShowAssert();
-                    if (success)
+                    if (ShowAssert())
                     {
                         if (WeldavikApp.IsRunning() && m_totalFileSize == 0)
                         {
@@ -1723,9 +1722,9 @@ namespace weldavik.webupdate.client
                 return;
             }
             if (value > 100)
-                value = (long)100;
+                value = 100;
             else if (value < 0)
-                value = (long)0;
+                value = 0;
             pbProgress.Value = (int)value;
         }
 

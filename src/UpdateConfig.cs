@@ -274,10 +274,8 @@ namespace weldavik.webupdate.client
             // patch shall not be selected (overwritten) by the user
             if (weldavikVerIni.sGetValue("Ard", "Bld_Ard", "") == "")
             {
-                string l_Language = weldavikVerIni.sGetValue("Base", "Language", "");
-                string l_value = weldavikVerIni.sGetValue("Ard", "Elp_Ard", "");
                 weldavikVerIni.vWriteEntry("Ard", "Bld", "0");
-                weldavikVerIni.vWriteEntry("Ard", "Bld_Ard", l_value);
+                weldavikVerIni.vWriteEntry("Ard", "Bld_Ard", weldavikVerIni.sGetValue("Ard", "Elp_Ard", ""));
             }
             // The Startup entry is removed on every run. Components were read before these writes,
             // so the Bld_Ard change does not affect them this run.
@@ -354,8 +352,7 @@ namespace weldavik.webupdate.client
                 }
             }
 
-            string url = weldavikVerIni.sGetValue("Base", "URL");
-            CustomUrl = url;
+            CustomUrl = weldavikVerIni.sGetValue("Base", "URL");
         }
 
         #endregion public
@@ -524,8 +521,7 @@ namespace weldavik.webupdate.client
             {
                 try
                 {
-                    int majorVersion = new Version(productVersion).Major;
-                    return majorVersion.ToString();
+                    return new Version(productVersion).Major.ToString();
                 }
                 catch (Exception)
                 {

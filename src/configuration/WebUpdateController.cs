@@ -27,8 +27,7 @@ namespace weldavik.webupdate.client.configuration
     {
       weldavikFileLocations = new WeldavikFileLocations(new FileSystem(), pathToMainIni);
       var localization = new LocalizationWrapper(Path.Combine(Path.Combine(Path.GetDirectoryName(weldavikFileLocations.ExePath), "Resources", "Localization"), "WebUpdate.localize"));
-      WebUpdateView clientAutoUpdate = new WebUpdateView(localization, this);
-      clientAutoUpdate.ShowDialog();
+      new WebUpdateView(localization, this).ShowDialog();
     }
 
     public WorkMode getCurrentWorkMode()
@@ -96,8 +95,7 @@ namespace weldavik.webupdate.client.configuration
         var useLang = weldavikIni.sGetValue("Base", "Language");
 
         weldavikIni.vWriteEntry("Update", "UpdateType", clientOrShared == WorkMode.Client ? "CLIENT" : "SHARED");
-        var val = weldavikIni.sGetValue("Base", "Base_Date", "");
-        weldavikIni.vWriteEntry("Base", "Date", val);
+        weldavikIni.vWriteEntry("Base", "Date", weldavikIni.sGetValue("Base", "Base_Date", ""));
         weldavikIni.vWriteEntry("Base", "Gdp_" + useLang, "0");
         weldavikIni.vWriteEntry("Base", "Gdp_Std", "0");
         weldavikIni.vWriteEntry("Base", "Bld_" + useLang, "0");
