@@ -1964,7 +1964,7 @@ namespace weldavik.webupdate.client
         {
             if (lbStatus.InvokeRequired)
             {
-                pbProgress.Invoke(new SetSubStatusMessageDelegate(SetStatusMessage), new object[] {message});
+                pbProgress.Invoke(new SetStatusMessageDelegate(SetStatusMessage), new object[] {message});
                 return;
             }
 
